@@ -42,8 +42,9 @@ namespace SignalStudio.IO.Tests
             DirectIO io = Gpib(1);
             Assert.True(io.OpenConnection());
 
-            Assert.True(io.Write(":POW -10DBM"));
-            Assert.Equal("-10DBM\n", io.SendAndGetQuery(":POW?"));
+            byte[] data = InstrumentFixture.BlockData();
+            Assert.True(io.SendIEEEblock(":DATA ", data));
+            Assert.Equal("#43000" + Encoding.ASCII.GetString(data) + "\n", io.SendAndGetQuery(":DATA?"));
             io.Close();
         }
 
