@@ -178,7 +178,7 @@ namespace SignalStudio.IO.Driver
                     bytesRead = s.Read(readBytes, 0, readBytes.Length);
                     returnData += System.Text.Encoding.ASCII.GetString(readBytes, 0, bytesRead);
                 }
-                while((bytesRead == readBytes.Length) && (readBytes[readBytes.Length - 1] != '\n'));
+                while((bytesRead > 0) && (readBytes[bytesRead - 1] != '\n'));
             
                 if (m_debug)
                     Console.WriteLine("LAN:Receive() read {0} , \"{1}\" done.", bytesRead, returnData);

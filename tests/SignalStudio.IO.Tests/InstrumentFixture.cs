@@ -24,6 +24,14 @@ namespace SignalStudio.IO.Tests
         }
 
         /// <summary>
+        /// The stand-in that the collection's tests talk to.
+        /// </summary>
+        public Instrument Instrument
+        {
+            get { return m_instrument; }
+        }
+
+        /// <summary>
         /// 3000 ASCII bytes with no LF: past IO_LAN's 1200-byte chunks and the GPIB drivers' 256-byte reads.
         /// </summary>
         public static byte[] BlockData()

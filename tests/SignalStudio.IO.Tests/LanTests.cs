@@ -1,4 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using SignalStudio.IO.Stubs;
 using Xunit;
 
@@ -7,6 +11,13 @@ namespace SignalStudio.IO.Tests
     [Collection("Instrument")]
     public class LanTests
     {
+        private readonly InstrumentFixture m_fixture;
+
+        public LanTests(InstrumentFixture fixture)
+        {
+            m_fixture = fixture;
+        }
+
         private static DirectIO Lan(string nameOrIp)
         {
             DirectIO io = new DirectIO();
@@ -40,6 +51,38 @@ namespace SignalStudio.IO.Tests
             Assert.True(io.SendIEEEblock(":WAVE ", data));
             Assert.Equal("#43000" + Encoding.ASCII.GetString(data) + "\n", io.SendAndGetQuery(":WAVE?"));
             io.Close();
+        }
+
+        [Fact]
+        public void ReplyArrivingInPiecesIsReadWhole()
+        {
+            m_fixture.Instrument.Stop();
+            TcpListener instrument = new TcpListener(IPAddress.Loopback, 5025);
+            instrument.Start();
+            try
+            {
+                DirectIO io = Lan("127.0.0.1");
+                Assert.True(io.OpenConnection());
+                using (TcpClient client = instrument.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.Write(Encoding.ASCII.GetBytes("1GH"));
+                    Task rest = Task.Run(() =>
+                    {
+                        Thread.Sleep(200);
+                        stream.Write(Encoding.ASCII.GetBytes("Z\n"));
+                    });
+
+                    Assert.Equal("1GHZ\n", io.Read());
+                    rest.Wait();
+                }
+                io.Close();
+            }
+            finally
+            {
+                instrument.Stop();
+                m_fixture.Instrument.Start();
+            }
         }
 
         [Fact]
