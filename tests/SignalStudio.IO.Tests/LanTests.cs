@@ -54,7 +54,7 @@ namespace SignalStudio.IO.Tests
         }
 
         [Fact]
-        public void ReplyArrivingInPiecesIsReadWhole()
+        public async Task ReplyArrivingInPiecesIsReadWhole()
         {
             m_fixture.Instrument.Stop();
             TcpListener instrument = new TcpListener(IPAddress.Loopback, 5025);
@@ -74,7 +74,7 @@ namespace SignalStudio.IO.Tests
                     });
 
                     Assert.Equal("1GHZ\n", io.Read());
-                    rest.Wait();
+                    await rest;
                 }
                 io.Close();
             }
