@@ -19,7 +19,7 @@ namespace SignalStudio.IO
         {
             m_connType = ConnectionType.LAN;
             m_gpibBoardNo = 0;
-            m_gpibAdder = 19;
+            m_gpibAddress = 19;
             m_lanNameOrIp = "E4438C";
         }
 
@@ -42,7 +42,7 @@ namespace SignalStudio.IO
                 switch (m_connType)
                 {
                     case ConnectionType.GPIB:
-                        return "GPIB" + m_gpibBoardNo.ToString() + "::" + m_gpibAdder.ToString() + "::INSTR";
+                        return "GPIB" + m_gpibBoardNo.ToString() + "::" + m_gpibAddress.ToString() + "::INSTR";
                     case ConnectionType.LAN:
                         return m_lanNameOrIp;
                     default:
@@ -71,12 +71,12 @@ namespace SignalStudio.IO
         /// </summary>
         public int GpibAddress
         {
-            get { return m_gpibAdder; }
+            get { return m_gpibAddress; }
             set
             {
-                if (m_gpibAdder != value)
+                if (m_gpibAddress != value)
                 {
-                    m_gpibAdder = value;
+                    m_gpibAddress = value;
                 }
             }
         }
@@ -118,7 +118,7 @@ namespace SignalStudio.IO
             case ConnectionType.GPIB:
                 try
                 {
-                    instr = "GPIB" + m_gpibBoardNo.ToString() + "::" + m_gpibAdder.ToString() + "::INSTR";
+                    instr = "GPIB" + m_gpibBoardNo.ToString() + "::" + m_gpibAddress.ToString() + "::INSTR";
                     
                     //try AGT driver
                     m_io = new Driver.IO_GPIB_AGT();
@@ -263,7 +263,7 @@ namespace SignalStudio.IO
         private ConnectionType m_connType = ConnectionType.LAN;
 
         private int m_gpibBoardNo = 0;
-        private int m_gpibAdder = 19;
+        private int m_gpibAddress = 19;
         private string m_lanNameOrIp = "E4438C";
 
         private Driver.IO_Interface m_io = null;

@@ -302,9 +302,9 @@ namespace SignalStudio.IO.Driver
 
             bool ret = false;
 
-            string l_str = data.Length.ToString();
+            string dataLen = data.Length.ToString();
 
-            string sendcmd = cmd + "#" + l_str.Length.ToString() + l_str;
+            string sendcmd = cmd + "#" + dataLen.Length.ToString() + dataLen;
 
             byte[] cmdbuf = Encoding.ASCII.GetBytes(sendcmd.ToCharArray());
 

@@ -199,7 +199,7 @@ namespace SignalStudio.IO.Driver
         {
             byte[] CStrAddr = ConvertToCStr(deviceName);
             int errno = 0;
-            bool err = false;
+            bool ret = false;
             try
             {
                 if (m_debug)
@@ -214,9 +214,9 @@ namespace SignalStudio.IO.Driver
                         errno = viOpenDefaultRM(defaultRM);
                     }
                 }
-                err = !PerformErrors(errno);
+                ret = !PerformErrors(errno);
 
-                if (err)
+                if (ret)
                 {
                     m_vi = 0x00010000;
 
@@ -227,8 +227,8 @@ namespace SignalStudio.IO.Driver
                             fixed (byte* CAddr = &(CStrAddr[0]))
                             {
                                 errno = viOpen(m_defaultRM, CAddr, 0, 0, pvi);
-                                err = !PerformErrors(errno);
-                                if (err)
+                                ret = !PerformErrors(errno);
+                                if (ret)
                                 {
                                     SetTimeoutInMilisecond(m_timeout);
                                 }
@@ -247,8 +247,8 @@ namespace SignalStudio.IO.Driver
                 Console.WriteLine("GPIB:Open: error {0}", e.Message);
             }
 
-            m_GPIBopend = err;
-            return err;
+            m_GPIBopend = ret;
+            return ret;
         }
 
         /// <summary>
