@@ -150,7 +150,7 @@ namespace SignalStudio.IO.Driver
 
         bool m_GPIBopend = false;
 
-        uint m_timeout = 2000;
+        uint m_timeout = VI_TMO_DEFAULT;
 
 
         internal IO_GPIB_NI()
@@ -326,7 +326,7 @@ namespace SignalStudio.IO.Driver
             byte[] buffer = new byte[ieeeText.Length + data.Length + 1];
             ieeeText.CopyTo(buffer, 0);
             data.CopyTo(buffer, ieeeText.Length);
-            buffer[ieeeText.Length + data.Length] = (byte)'\n';
+            buffer[ieeeText.Length + data.Length] = GPIB_CODE_LF;
 
 
 

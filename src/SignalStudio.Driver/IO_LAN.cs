@@ -217,17 +217,16 @@ namespace SignalStudio.IO.Driver
 
                 if (data.Length > 1200)
                 {
-                    int N = data.Length;
                     int From = 0;
-                    int Length = N;
+                    int Length = data.Length;
                     while (Length > 1200)
                     {
-                        s.Write(data, From, (int)1200);
+                        s.Write(data, From, 1200);
                         From += 1200;
                         Length -= 1200;
                     }
                     if (Length > 0)
-                        s.Write(data, From, (int)Length);
+                        s.Write(data, From, Length);
                 }
                 else
                     s.Write(data, 0, data.Length);
